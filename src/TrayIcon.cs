@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Windows;
 using System.Windows.Forms;
 using DorroRen.Models;
+using DorroRen.ViewModels;
 
 namespace DorroRen;
 

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.IO;
 using System.IO.Compression;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
