@@ -1,0 +1,2 @@
+// AppState.4.cs imports this namespace; it holds no types.
+namespace DorroRen.Backup { }

@@ -1,0 +1,29 @@
+using System.Threading;
+
+namespace DorroRen;
+
+/// <summary>A second copy signals the running one through a named event, which then shows its window.</summary>
+public static class SingleInstance
+{
+    private const string EventName = @"DorroRen.SingleInstance.Show";
+
+    public static void SignalExisting()
+    {
+        try
+        {
+            if (EventWaitHandle.TryOpenExisting(EventName, out var handle))
+                using (handle) handle.Set();
+        }
+        catch { }
+    }
+
+    public static void StartListener(Action onSignal)
+    {
+        var handle = new EventWaitHandle(false, EventResetMode.AutoReset, EventName);
+        new Thread(() =>
+        {
+            while (handle.WaitOne())
+                try { onSignal(); } catch { }
+        }) { IsBackground = true, Name = "SingleInstance listener" }.Start();
+    }
+}
