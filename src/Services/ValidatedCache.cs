@@ -105,17 +105,9 @@ public sealed class ValidatedCache
         // force skips the freshness check and always re-hashes.
         if (!force && IsProven(relPath, filePath, manifestSha)) return true;
 
-        string sha;
-        try
-        {
-            sha = await FileHash.ComputeAsync(filePath, ct).ConfigureAwait(false);
-        }
-        catch
-        {
-            // Hashing failures and cancellation report "not proven" instead of propagating the
-            // exception.
-            return false;
-        }
+        // ComputeAsync answers null for a file it can't read, cancellation included: not proven.
+        var sha = await FileHash.ComputeAsync(filePath, ct).ConfigureAwait(false);
+        if (sha is null) return false;
 
         if (!sha.Equals(manifestSha, StringComparison.OrdinalIgnoreCase))
         {

@@ -250,7 +250,8 @@ public sealed partial class AppState : ObservableObject
         var runFleetKeyPaths = _fleetPassKeyPaths;
         var runFleetChartPaths = _fleetPassChartPaths;
 
-        _syncTask = Task.Run(() => RunSyncAsync(run, filtered, runSession, runSticks, runPlan, runFleetKeyPaths, runFleetChartPaths));
+        _syncGeneration++;
+        _syncTask = Task.Run(() => PerformSyncAsync(run, runSession, filtered, runSticks, estimate, runPlan, runFleetKeyPaths, runFleetChartPaths));
         return SyncStart.Started;
         }
         finally
