@@ -21,6 +21,10 @@ public partial class MainWindow : Window
         e.Handled = true;
     }
 
+    /// <summary>Opens the window that prepares a plugged-in drive for a display.</summary>
+    private void OnPrepareDriveClick(object sender, RoutedEventArgs e) =>
+        new Views.PrepareDriveWindow { Owner = this }.ShowDialog();
+
     /// <summary>Drop a stick chip onto the pending-stick row = unassign it.</summary>
     private void OnDownloaderRowDrop(object sender, DragEventArgs e)
     {
