@@ -55,6 +55,8 @@ public sealed class EtaEstimator
 {
     private double? _seconds;
 
+    public double? Seconds => _seconds;
+
     public double? Update(long remainingBytes, double bytesPerSecond)
     {
         if (bytesPerSecond <= 0 || remainingBytes <= 0) return _seconds = remainingBytes <= 0 ? 0 : _seconds;

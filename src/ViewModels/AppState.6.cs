@@ -218,7 +218,7 @@ public sealed partial class AppState : ObservableObject
     private List<ChartFile> DistinctChartFiles(string cycleId, Dictionary<string, FileDigest>? digests, List<(VectorVendor, string)> vectors,
         List<string> accessories, List<string> regions, List<string> products)
     {
-        var session = _cycleSessions.TryGetValue(cycleId, out var s) ? s : _session;
+        var session = SessionFor(cycleId);
         if (session is null) return new List<ChartFile>();
         var types = ProductGroupInfo.SelectedChartTypes(products).ToHashSet();
         // Vector maps come for the vendors the subscription lists, or every vendor when it lists none.
@@ -230,11 +230,15 @@ public sealed partial class AppState : ObservableObject
             .ToList();
     }
 
+    /// <summary>The active session when it is for the cycle, else the one the cycle's last run started with.</summary>
+    private CustomerSession? SessionFor(string cycleId) =>
+        _session?.CycleId == cycleId ? _session : _cycleSessions.TryGetValue(cycleId, out var s) ? s : _session;
+
     /// <summary>The target cycle's filtered files: the same list until one of its inputs changes.</summary>
     private List<ChartFile> AllFilteredFiles()
     {
         var cycle = EffectiveTargetCycleId;
-        var session = cycle is not null && _cycleSessions.TryGetValue(cycle, out var s) ? s : _session;
+        var session = cycle is null ? _session : SessionFor(cycle);
         var digests = cycle is not null && _digests.TryGetValue(cycle, out var d) ? d : null;
         var key = (cycle, session, digests, _cycleStatus, string.Join(",", _settings.SelectedRegions), string.Join(",", _settings.SelectedProducts));
         if (key.Equals(_filteredKey)) return _filteredFiles;

@@ -111,7 +111,7 @@ public sealed partial class AppState : ObservableObject
         tile.WriteFraction = total > 0 ? Math.Min(1, (double)written / total) : 0;
         tile.CurrentLoadingFile = _writeDataset.GetValueOrDefault(id) ?? "";
         tile.WriteSpeedText = _writeSpeed.TryGetValue(id, out var speed) ? FileNameFormatter.FormatSpeed(speed) : "";
-        tile.WriteEtaText = _writeEta.TryGetValue(id, out var eta) ? FileNameFormatter.FormatStickEta(eta.Update(total - written, speed)) : "";
+        tile.WriteEtaText = _writeEta.TryGetValue(id, out var eta) ? FileNameFormatter.FormatStickEta(eta.Seconds) : "";
         tile.IsVerifying = syncing && _verifyProgress.ContainsKey(id);
         if (_verifyProgress.TryGetValue(id, out var verify))
         {

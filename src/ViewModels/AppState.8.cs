@@ -33,6 +33,7 @@ public sealed partial class AppState : ObservableObject
         Raise(nameof(HasPreparableDrives));
         RefreshTiles();
         RaiseDerived();
+        EvaluateNotifications();
         TriggerAutoWriteIfReady();
     }
 
