@@ -23,8 +23,6 @@ public sealed class ServerApi
         _http.BaseAddress = new Uri(baseUrl.EndsWith('/') ? baseUrl : baseUrl + "/");
     }
 
-    public Uri BaseAddress => _http.BaseAddress!;
-
     /// <summary>Null when the server can't be reached or answers with an error.</summary>
     public async Task<CycleStatus?> GetCycleStatusAsync(string activationCode, CancellationToken ct)
     {

@@ -18,11 +18,10 @@ public sealed class UsbDetector
 
     private readonly object _lock = new();
     private Timer? _timer;
+    private bool _settled;
 
     public List<USBStick> Sticks { get; private set; } = new();
     public List<PreparableDrive> PreparableDrives { get; private set; } = new();
-    /// <summary>True once the first complete scan is in.</summary>
-    public bool Settled { get; private set; }
     /// <summary>Raised on a worker thread when a stick or drive comes or goes.</summary>
     public event Action? Changed;
 
@@ -74,11 +73,12 @@ public sealed class UsbDetector
         bool changed;
         lock (_lock)
         {
-            changed = !Settled || !sticks.Select(s => s.Id).SequenceEqual(Sticks.Select(s => s.Id))
+            // The first complete scan always reports, so the app knows the list is settled.
+            changed = !_settled || !sticks.Select(s => s.Id).SequenceEqual(Sticks.Select(s => s.Id))
                       || !drives.Select(x => x.Root + x.Label).SequenceEqual(PreparableDrives.Select(x => x.Root + x.Label));
             Sticks = sticks;
             PreparableDrives = drives;
-            Settled = true;
+            _settled = true;
         }
         if (changed) Changed?.Invoke();
     }
