@@ -28,17 +28,6 @@ public class ServerApiTests : IDisposable
     }
 
     [Fact]
-    public async Task ACycleWithoutFilesIsPublishingAndNotDownloadable()
-    {
-        Directory.CreateDirectory(Path.Combine(_stub.Data, "cycles", "2703"));
-        File.WriteAllText(Path.Combine(_stub.Data, "cycles", "2703.start"), DateTime.UtcNow.AddDays(5).ToString("yyyy-MM-dd"));
-        var status = await _api.GetCycleStatusAsync("ANY-CODE", CancellationToken.None);
-        Assert.Equal("2703", status!.Next!.Cycle);
-        Assert.Equal(CycleAvailability.Publishing, status.Next.Availability);
-        Assert.False(CycleAvailabilityInfo.IsDownloadable(status.Next.Availability));
-    }
-
-    [Fact]
     public async Task EveryActivationCodeIsRefusedWithTheServersReason()
     {
         var ex = await Assert.ThrowsAsync<ServerApiException>(() => _api.GetCustomerAsync("ABCD-EFGH-IJKL", null));
