@@ -35,6 +35,7 @@ public sealed class FleetState : INotifyPropertyChanged
                 if (CustomerSession.Parse(doc.RootElement) is { } s) Sessions[code] = s;
             }
             catch (Exception ex) when (ex is IOException or JsonException) { }
+        if (Sessions.Count > 0) Entitle();
     }
 
     public bool Enabled
@@ -118,7 +119,7 @@ public sealed class FleetState : INotifyPropertyChanged
             var failed = false;
             foreach (var code in plane.ActivationCodes.Select(Aircraft.NormalizeCode).Distinct().ToList())
             {
-                if (!await FetchAsync(code).ConfigureAwait(false)) { failed = true; plane.VerifiedCodes.Remove(code); }
+                if (!await FetchAsync(code)) { failed = true; plane.VerifiedCodes.Remove(code); }
                 else if (!plane.VerifiedCodes.Contains(code)) plane.VerifiedCodes.Add(code);
             }
             _state.Remove(plane.Id);
@@ -134,19 +135,37 @@ public sealed class FleetState : INotifyPropertyChanged
     public async Task RefreshStaleSessionsAsync()
     {
         foreach (var code in Sessions.Where(kv => !kv.Value.AreURLsValid).Select(kv => kv.Key).ToList())
-            await FetchAsync(code).ConfigureAwait(false);
+            await FetchAsync(code);
     }
 
     private async Task<bool> FetchAsync(string code)
     {
         try
         {
-            var session = await _api.GetCustomerAsync(code, null).ConfigureAwait(false);
+            var session = await _api.GetCustomerAsync(code, null);
             Sessions[code] = session;
             try { File.WriteAllText(_sessionFile(code), session.ToJson()); } catch (IOException) { }
+            Entitle();
             return true;
         }
         catch (ServerApiException) { return false; }
+    }
+
+    /// <summary>
+    /// Each aircraft loads the regions its sessions entitle (every region where a session lists none)
+    /// and the product groups their SKUs offer; kept with the roster.
+    /// </summary>
+    private void Entitle()
+    {
+        foreach (var plane in _settings.Roster)
+        {
+            var sessions = plane.ActivationCodes.Select(Aircraft.NormalizeCode).Distinct()
+                .Where(Sessions.ContainsKey).Select(c => Sessions[c]).ToList();
+            plane.Regions = sessions.SelectMany(s => s.ValidRegions.Count > 0 ? s.ValidRegions : RegionInfo.All.Select(r => r.Slug))
+                .Distinct().ToList();
+            plane.Products = sessions.SelectMany(s => ProductGroupInfo.AvailableFor(s.Sku)).Distinct().Select(ProductGroupInfo.Raw).ToList();
+        }
+        _settings.Roster = _settings.Roster;
     }
 
     /// <summary>The roster aircraft whose marker file is on the volume.</summary>

@@ -87,6 +87,30 @@ public class StickAndFleetTests : IDisposable
     }
 
     [Fact]
+    public void AnAircraftLoadsTheRegionsAndProductsItsCachedSessionsEntitle()
+    {
+        var settings = AppSettings.Load(Path.Combine(_root, "settings.json"));
+        var (vfr, all) = (new Aircraft { TailNumber = "N1" }, new Aircraft { TailNumber = "N2" });
+        vfr.ActivationCodes.Add("AAAA-1111");
+        all.ActivationCodes.Add("BBBB-2222");
+        vfr.VerifiedCodes.Add("AAAA-1111");
+        settings.Roster = new() { vfr, all };
+        // The sessions as the server would have handed them, cached by an earlier run.
+        File.WriteAllText(Path.Combine(_root, "AAAA-1111.json"), new CustomerSession { CycleId = "2612", Sku = "us-vfr", Country = "USA", ValidRegions = { "pacific" } }.ToJson());
+        File.WriteAllText(Path.Combine(_root, "BBBB-2222.json"), new CustomerSession { CycleId = "2612", Sku = "us-vfr-ifr", Country = "USA" }.ToJson());
+
+        var fleet = Fleet(new());
+        var (plane, other) = (fleet.Roster.First(), fleet.Roster.Last());
+        Assert.True(fleet.CanLoad(plane));
+        Assert.Equal(new[] { "pacific" }, plane.Regions);
+        Assert.Equal(new[] { "vfr_charts" }, plane.Products);
+        // A session that lists no regions entitles every region.
+        Assert.Equal(RegionInfo.All.Select(r => r.Slug), other.Regions);
+        Assert.Equal(ProductGroupInfo.All.Select(ProductGroupInfo.Raw), other.Products);
+        Assert.Equal(new[] { "pacific" }, AppSettings.Load(Path.Combine(_root, "settings.json")).Roster.First().Regions);
+    }
+
+    [Fact]
     public async Task VerifyingAFleetWhoseCodesTheServerRefusesFailsIt()
     {
         using var stub = new Stub();
