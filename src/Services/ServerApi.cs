@@ -134,11 +134,11 @@ public sealed class CyclePoller
 {
     private readonly ServerApi _api;
     private readonly Func<string> _activationCode;
-    private readonly Action<CycleStatus> _onStatus;
+    private readonly Action<CycleStatus?> _onStatus;
     private readonly TimeSpan _interval;
     private Timer? _timer;
 
-    public CyclePoller(ServerApi api, Func<string> activationCode, Action<CycleStatus> onStatus, TimeSpan interval)
+    public CyclePoller(ServerApi api, Func<string> activationCode, Action<CycleStatus?> onStatus, TimeSpan interval)
     {
         _api = api; _activationCode = activationCode; _onStatus = onStatus; _interval = interval;
     }
@@ -154,10 +154,7 @@ public sealed class CyclePoller
         lock (this) { _timer?.Dispose(); _timer = null; }
     }
 
-    /// <summary>Polls at once; an unreachable server hands on nothing.</summary>
-    public async Task PollNowAsync()
-    {
-        var status = await _api.GetCycleStatusAsync(_activationCode(), CancellationToken.None).ConfigureAwait(false);
-        if (status is not null) _onStatus(status);
-    }
+    /// <summary>Polls at once; an unreachable server hands on null.</summary>
+    public async Task PollNowAsync() =>
+        _onStatus(await _api.GetCycleStatusAsync(_activationCode(), CancellationToken.None).ConfigureAwait(false));
 }

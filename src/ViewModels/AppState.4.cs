@@ -217,6 +217,8 @@ public sealed partial class AppState : ObservableObject
         {
             SyncError = $"Not enough disk space to download. Need about {FileNameFormatter.FormatBytes(bytesStillNeeded)}, {FileNameFormatter.FormatBytes(freeBytes)} available. Free up space on your PC, or insert a USB stick to stream charts straight to it.";
             AppLogger.Shared.Warn(SyncError);
+            _streamingReadyCycleId = target;
+            Ui(EvaluateReadyNotification);
             return SyncStart.NotPossible;
         }
         _currentDiskMode = plan.Mode;
@@ -250,6 +252,7 @@ public sealed partial class AppState : ObservableObject
         var runFleetKeyPaths = _fleetPassKeyPaths;
         var runFleetChartPaths = _fleetPassChartPaths;
 
+        UiSync(ResetRunState);
         _syncGeneration++;
         _syncTask = Task.Run(() => PerformSyncAsync(run, runSession, filtered, runSticks, estimate, runPlan, runFleetKeyPaths, runFleetChartPaths));
         return SyncStart.Started;

@@ -38,7 +38,7 @@ public sealed partial class AppState : ObservableObject
         AppPaths.UseChartDataRootProvider(() => _settings.ChartDataPath);
         _api = new ServerApi(_settings.ServerUrl);
         _telemetry = new Telemetry(_api);
-        _poller = new CyclePoller(_api, () => _settings.ActivationCode, status => Ui(() => ApplyPolledStatus(status)), TimeSpan.FromMinutes(15));
+        _poller = new CyclePoller(_api, () => _settings.ActivationCode, status => Ui(() => { if (status is null) MarkServerUnreachable(); else ApplyPolledStatus(status); }), TimeSpan.FromMinutes(15));
         Fleet = new FleetState(_settings, _api, () => _usb.Sticks);
         Fleet.PropertyChanged += (_, _) => Ui(() => { Raise(nameof(SyncSummaryLine)); RefreshTiles(); });
         CurrentCycle = new CycleTileViewModel { IsCurrent = true, Title = "Current Cycle" };
@@ -71,6 +71,7 @@ public sealed partial class AppState : ObservableObject
         {
             if (!Enum.TryParse<AutomationMode>(p?.ToString(), out var mode)) return;
             _settings.HasUserSetMode = true;
+            _settings.ModePendingRollover = false;
             AutomationMode = mode;
             TriggerAutoDownloadIfNeeded();
         });
@@ -113,11 +114,27 @@ public sealed partial class AppState : ObservableObject
         _settings.Save();
     }
 
-    /// <summary>A status from the poller: applied, then the mode rules, tiles and automatic work.</summary>
-    private void ApplyPolledStatus(CycleStatus status)
+    /// <summary>
+    /// A status from the poller: applied, the session fetched as startup does when a cycle went
+    /// live without one, then the mode rules, tiles and automatic work.
+    /// </summary>
+    private async void ApplyPolledStatus(CycleStatus status)
     {
         _cycleStatus = status;
         _serverUnreachable = false;
+        if (status.ServedCycleId is { } servedId && _session is null && !string.IsNullOrEmpty(_settings.ActivationCode))
+        {
+            IsVerifying = true;
+            try
+            {
+                var session = await _api.GetCustomerAsync(_settings.ActivationCode, servedId, CancellationToken.None);
+                SaveSessionCache(session);
+                _session = session;
+                RaiseAccount();
+            }
+            catch (ServerApiException ex) { AppLogger.Shared.Warn($"Session fetch error: {ex.Message}"); }
+            finally { IsVerifying = false; }
+        }
         AfterStatusChanged();
     }
 
@@ -240,6 +257,8 @@ public sealed partial class AppState : ObservableObject
             _ = RefreshAccountCodesAsync();
             _poller.Start();
             await _poller.PollNowAsync();
+            await EnsureDigestsAsync(session);
+            RefreshSettingsRows(); RaiseDerived();
         }
         catch (ServerApiException ex)
         {

@@ -232,7 +232,7 @@ public sealed partial class AppState : ObservableObject
 
     /// <summary>The active session when it is for the cycle, else the one the cycle's last run started with.</summary>
     private CustomerSession? SessionFor(string cycleId) =>
-        _session?.CycleId == cycleId ? _session : _cycleSessions.TryGetValue(cycleId, out var s) ? s : _session;
+        _session?.CycleId == cycleId ? _session : _cycleSessions.TryGetValue(cycleId, out var s) ? s : null;
 
     /// <summary>The target cycle's filtered files: the same list until one of its inputs changes.</summary>
     private List<ChartFile> AllFilteredFiles()

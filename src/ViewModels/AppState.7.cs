@@ -19,6 +19,9 @@ public sealed partial class AppState : ObservableObject
     {
         RefreshCycleTile(CurrentCycle, _cycleStatus?.Current, _cycleStatus?.Next?.StartDate);
         RefreshCycleTile(NextCycle, _cycleStatus?.Next, null);
+        // A stick is complete only against the target it was inspected for.
+        if ((AutoWriteTargetCycleId ?? EffectiveTargetCycleId) != _inspectionTarget)
+            foreach (var stick in _usb.Sticks.Where(s => s.IsValidFormat)) Inspect(stick);
         RefreshStickTiles();
         Raise(nameof(SyncSummaryLine));
         Raise(nameof(DownloadFraction));

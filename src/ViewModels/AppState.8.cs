@@ -10,6 +10,8 @@ public sealed partial class AppState : ObservableObject
     private bool _usbSettled;
     private readonly Dictionary<string, StickInspection> _stickInspection = new();
     private readonly Dictionary<string, CancellationTokenSource> _inspections = new();
+    /// <summary>The target the sticks were last inspected against.</summary>
+    private string? _inspectionTarget;
     private readonly HashSet<string> _ejecting = new();
     private readonly Dictionary<string, string> _ejectErrors = new();
 
@@ -20,6 +22,7 @@ public sealed partial class AppState : ObservableObject
     /// <summary>The stick list changed: inspect the new sticks, rebuild the tiles, re-check the automatic load.</summary>
     private void OnUsbChanged()
     {
+        var firstSettle = !_usbSettled;
         _usbSettled = true;
         var ids = _usb.Sticks.Select(s => s.Id).ToHashSet();
         foreach (var gone in _stickInspection.Keys.Where(id => !ids.Contains(id)).ToList())
@@ -35,15 +38,17 @@ public sealed partial class AppState : ObservableObject
         RaiseDerived();
         EvaluateNotifications();
         TriggerAutoWriteIfReady();
+        if (firstSettle) TriggerAutoDownloadIfNeeded();
     }
 
     /// <summary>Reads the stick's ledger and checks its files are still there: does it hold the target cycle?</summary>
     private void Inspect(USBStick stick)
     {
+        CancelInspection(stick.Id);
         var cts = new CancellationTokenSource();
         _inspections[stick.Id] = cts;
         _stickInspection[stick.Id] = StickInspection.Inspecting;
-        var target = AutoWriteTargetCycleId ?? EffectiveTargetCycleId;
+        var target = _inspectionTarget = AutoWriteTargetCycleId ?? EffectiveTargetCycleId;
         Task.Run(() =>
         {
             var ledger = StickLedger.Read(AppPaths.StickValidationFile(stick.Id));

@@ -28,9 +28,6 @@ public sealed class ChartServer : IDisposable
         _listener.Prefixes.Add(_base + "/");
     }
 
-    /// <summary>The day the cycle status is computed for; the clock's unless a test sets it.</summary>
-    public Func<DateOnly> Today { get; set; } = () => DateOnly.FromDateTime(DateTime.UtcNow);
-
     public void Start()
     {
         _listener.Start();
@@ -78,10 +75,13 @@ public sealed class ChartServer : IDisposable
         return id.Contains('.') || id.Contains('/') || !Directory.Exists(dir) ? null : dir;
     }
 
-    /// <summary>Current: the latest cycle started by today. Next: the first one after. Served: the current.</summary>
+    /// <summary>
+    /// Current: the latest cycle started by today. Next: the first one after. Served: the newest
+    /// available of the two, or none.
+    /// </summary>
     private JsonObject CycleStatus()
     {
-        var today = Today();
+        var today = DateOnly.FromDateTime(DateTime.UtcNow);
         var cycles = Directory.EnumerateFiles(Path.Combine(_data, "cycles"), "*.start")
             .Select(f => (Id: Path.GetFileNameWithoutExtension(f), Start: DateOnly.ParseExact(File.ReadAllText(f).Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture)))
             .Where(c => CycleDir(c.Id) is not null)
@@ -100,7 +100,7 @@ public sealed class ChartServer : IDisposable
         }
         return new JsonObject
         {
-            ["served_cycle_id"] = current.Id,
+            ["served_cycle_id"] = new[] { next.Id, current.Id }.FirstOrDefault(id => id is not null && HasFiles(id)),
             ["current"] = Entry(current.Id, current.Start),
             ["next"] = Entry(next.Id, next.Start),
             ["vector_urls"] = vectors,
@@ -112,8 +112,10 @@ public sealed class ChartServer : IDisposable
     {
         ["cycle"] = id,
         ["start_date"] = start.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
-        ["availability"] = Directory.EnumerateFiles(CycleDir(id)!, "*", SearchOption.AllDirectories).Any() ? "Available" : "Publishing",
+        ["availability"] = HasFiles(id) ? "Available" : "Publishing",
     };
+
+    private bool HasFiles(string id) => Directory.EnumerateFiles(CycleDir(id)!, "*", SearchOption.AllDirectories).Any();
 
     public string FileUrl(string cycleId, string relativePath) =>
         $"{_base}/files/{Uri.EscapeDataString(cycleId)}/{string.Join('/', relativePath.Split('/').Select(Uri.EscapeDataString))}";
