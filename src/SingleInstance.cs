@@ -1,4 +1,5 @@
 using System.Threading;
+using DorroRen.Services;
 
 namespace DorroRen;
 
@@ -14,7 +15,7 @@ public static class SingleInstance
             if (EventWaitHandle.TryOpenExisting(EventName, out var handle))
                 using (handle) handle.Set();
         }
-        catch { }
+        catch (Exception ex) { AppLogger.Shared.Warn("Failed to signal the running copy: " + ex.Message); }
     }
 
     public static void StartListener(Action onSignal)
@@ -23,7 +24,7 @@ public static class SingleInstance
         new Thread(() =>
         {
             while (handle.WaitOne())
-                try { onSignal(); } catch { }
+                try { onSignal(); } catch (Exception ex) { AppLogger.Shared.Warn("Failed to show the window: " + ex.Message); }
         }) { IsBackground = true, Name = "SingleInstance listener" }.Start();
     }
 }

@@ -10,12 +10,10 @@ namespace DorroRen.Services;
 /// </summary>
 public sealed class AppSettings
 {
-    /// <summary>Where the chart server lives; point it at the stand-in with the settings file.</summary>
-    public const string DefaultServerUrl = "https://api.briririo.com/";
-
     public sealed class Data
     {
-        public string ServerUrl { get; set; } = DefaultServerUrl;
+        /// <summary>Where the chart server lives; point it at the stand-in with the settings file.</summary>
+        public string ServerUrl { get; set; } = "https://api.briririo.com/";
         public string ActivationCode { get; set; } = "";
         public List<string> SelectedRegions { get; set; } = new();
         public List<string> SelectedProducts { get; set; } = ProductGroupInfo.All.Select(ProductGroupInfo.Raw).ToList();
@@ -50,7 +48,7 @@ public sealed class AppSettings
             if (File.Exists(path) && JsonSerializer.Deserialize<Data>(File.ReadAllText(path)) is { } d)
                 return new AppSettings(path, d);
         }
-        catch { }
+        catch (Exception ex) { AppLogger.Shared.Warn("Failed to read settings: " + ex.Message); }
         return new AppSettings(path, new Data());
     }
 
@@ -59,11 +57,11 @@ public sealed class AppSettings
         lock (_lock)
         {
             try { File.WriteAllText(_path, JsonSerializer.Serialize(_d, new JsonSerializerOptions { WriteIndented = true })); }
-            catch { }
+            catch (Exception ex) { AppLogger.Shared.Warn("Failed to save settings: " + ex.Message); }
         }
     }
 
-    public string ServerUrl { get => _d.ServerUrl; set { _d.ServerUrl = value; Save(); } }
+    public string ServerUrl => _d.ServerUrl;
     public string ActivationCode { get => _d.ActivationCode; set { _d.ActivationCode = value; Save(); } }
     public List<string> SelectedRegions { get => _d.SelectedRegions; set { _d.SelectedRegions = value; Save(); } }
     public List<string> SelectedProducts { get => _d.SelectedProducts; set { _d.SelectedProducts = value; Save(); } }

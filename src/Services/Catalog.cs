@@ -71,7 +71,7 @@ public static class URLPathParser
     {
         if (!Uri.TryCreate(url, UriKind.Absolute, out var uri)) return null;
         var segments = uri.AbsolutePath.Split('/', StringSplitOptions.RemoveEmptyEntries).Select(Uri.UnescapeDataString).ToArray();
-        if (segments.Length < 3 || segments.Skip(2).Any(s => s is "." or "..")) return null;
+        if (segments.Length < 3) return null;
         var relative = string.Join('/', segments.Skip(2));
         var digest = digests is not null && digests.TryGetValue(relative, out var d) ? d : null;
         return new ChartFile

@@ -22,9 +22,9 @@ public sealed class ChartSyncEngine
     private readonly object _lock = new();
     private Run? _run;
 
-    public ChartSyncEngine(HttpClient? http = null, Func<string, string>? cacheDirFor = null, Func<string, string>? ledgerFor = null)
+    public ChartSyncEngine(Func<string, string>? cacheDirFor = null, Func<string, string>? ledgerFor = null)
     {
-        _http = http ?? new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
+        _http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         _cacheDirFor = cacheDirFor ?? AppPaths.CycleCacheDir;
         _ledgerFor = ledgerFor ?? AppPaths.StickValidationFile;
     }
@@ -155,7 +155,7 @@ public sealed class ChartSyncEngine
     /// <summary>Makes one file present and proven in the cache: kept, resumed or downloaded.</summary>
     private async Task<GateOutcome> FetchAsync(Run run, ChartFile file, ValidatedCache validated, List<FailedFile> failed, CancellationToken ct)
     {
-        var local = Path.Combine(run.CacheDir, file.RelativePath.Replace('/', Path.DirectorySeparatorChar));
+        var local = CachePath(run, file);
         if (string.IsNullOrEmpty(file.Sha256))
         {
             run.OnUpdate(new EngineUpdate.VerificationFailed(file.Filename, "The server sent no checksum for this file."));
@@ -201,13 +201,7 @@ public sealed class ChartSyncEngine
                 }
             }
         }
-        catch (HttpRequestException ex)
-        {
-            run.OnUpdate(new EngineUpdate.DownloadFailed(file.Filename, ex.Message, file.Url));
-            failed.Add(new FailedFile(file.Filename, ex.Message, file.Url));
-            return GateOutcome.Failed;
-        }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is HttpRequestException or IOException)
         {
             run.OnUpdate(new EngineUpdate.DownloadFailed(file.Filename, ex.Message, file.Url));
             failed.Add(new FailedFile(file.Filename, ex.Message, file.Url));
@@ -230,6 +224,8 @@ public sealed class ChartSyncEngine
         run.OnUpdate(new EngineUpdate.DownloadComplete(file.Filename));
         return GateOutcome.Downloaded;
     }
+
+    private static string CachePath(Run run, ChartFile f) => Path.Combine(run.CacheDir, f.RelativePath.Replace('/', Path.DirectorySeparatorChar));
 
     private bool StillWriting(Run run)
     {
@@ -267,7 +263,7 @@ public sealed class ChartSyncEngine
                 var file = byPath[c.Path];
                 if (c.Outcome != GateOutcome.Failed && Wanted(run, stick, file))
                 {
-                    var source = Path.Combine(run.CacheDir, file.RelativePath.Replace('/', Path.DirectorySeparatorChar));
+                    var source = CachePath(run, file);
                     var dest = Path.Combine(root, file.RelativePath.Replace('/', Path.DirectorySeparatorChar));
                     if (await IsCurrentAsync(dest, file, ct).ConfigureAwait(false)) alreadyCurrent++;
                     else
@@ -393,7 +389,7 @@ public sealed class ChartSyncEngine
             if (!run.Plan.KeepPaths.Contains(file.RelativePath)) run.Released = true;
         }
         if (!run.Plan.KeepPaths.Contains(file.RelativePath))
-            TryDelete(Path.Combine(run.CacheDir, file.RelativePath.Replace('/', Path.DirectorySeparatorChar)));
+            TryDelete(CachePath(run, file));
         Interlocked.Add(ref run.PendingBytes, -file.SizeBytes);
     }
 

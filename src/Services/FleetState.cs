@@ -144,7 +144,8 @@ public sealed class FleetState : INotifyPropertyChanged
         {
             var session = await _api.GetCustomerAsync(code, null);
             Sessions[code] = session;
-            try { File.WriteAllText(_sessionFile(code), session.ToJson()); } catch (IOException) { }
+            try { File.WriteAllText(_sessionFile(code), session.ToJson()); }
+            catch (IOException ex) { AppLogger.Shared.Warn("Failed to cache fleet session: " + ex.Message); }
             Entitle();
             return true;
         }

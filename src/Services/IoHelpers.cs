@@ -57,11 +57,11 @@ public sealed class EtaEstimator
 
     public double? Seconds => _seconds;
 
-    public double? Update(long remainingBytes, double bytesPerSecond)
+    public void Update(long remainingBytes, double bytesPerSecond)
     {
-        if (bytesPerSecond <= 0 || remainingBytes <= 0) return _seconds = remainingBytes <= 0 ? 0 : _seconds;
+        if (bytesPerSecond <= 0 || remainingBytes <= 0) { _seconds = remainingBytes <= 0 ? 0 : _seconds; return; }
         var raw = remainingBytes / bytesPerSecond;
-        return _seconds = _seconds is { } s ? s + 0.2 * (raw - s) : raw;
+        _seconds = _seconds is { } s ? s + 0.2 * (raw - s) : raw;
     }
 
     public void Reset() => _seconds = null;

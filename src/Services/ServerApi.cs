@@ -17,11 +17,8 @@ public sealed class ServerApi
 {
     private readonly HttpClient _http;
 
-    public ServerApi(string baseUrl, HttpClient? http = null)
-    {
-        _http = http ?? new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
-        _http.BaseAddress = new Uri(baseUrl.EndsWith('/') ? baseUrl : baseUrl + "/");
-    }
+    public ServerApi(string baseUrl) =>
+        _http = new HttpClient { Timeout = TimeSpan.FromSeconds(30), BaseAddress = new Uri(baseUrl.EndsWith('/') ? baseUrl : baseUrl + "/") };
 
     /// <summary>Null when the server can't be reached or answers with an error.</summary>
     public async Task<CycleStatus?> GetCycleStatusAsync(string activationCode, CancellationToken ct)
@@ -67,9 +64,9 @@ public sealed class ServerApi
     }
 
     /// <summary>SHA-256 and size of every file of a cycle, by relative path; null on failure.</summary>
-    public async Task<Dictionary<string, FileDigest>?> GetDigestsAsync(string cycleId, CancellationToken ct = default)
+    public async Task<Dictionary<string, FileDigest>?> GetDigestsAsync(string cycleId)
     {
-        using var doc = await GetJsonAsync($"v1/cycles/{Uri.EscapeDataString(cycleId)}/digests", ct).ConfigureAwait(false);
+        using var doc = await GetJsonAsync($"v1/cycles/{Uri.EscapeDataString(cycleId)}/digests", default).ConfigureAwait(false);
         if (doc is null || doc.RootElement.ValueKind != JsonValueKind.Object) return null;
         var map = new Dictionary<string, FileDigest>();
         foreach (var p in doc.RootElement.EnumerateObject())
@@ -79,9 +76,9 @@ public sealed class ServerApi
     }
 
     /// <summary>The size manifest of a cycle and the bytes of its vector maps; null on failure.</summary>
-    public async Task<(FileSizeManifest Manifest, long VectorBytes)?> GetSizesAsync(string cycleId, CancellationToken ct = default)
+    public async Task<(FileSizeManifest Manifest, long VectorBytes)?> GetSizesAsync(string cycleId)
     {
-        using var doc = await GetJsonAsync($"v1/cycles/{Uri.EscapeDataString(cycleId)}/sizes", ct).ConfigureAwait(false);
+        using var doc = await GetJsonAsync($"v1/cycles/{Uri.EscapeDataString(cycleId)}/sizes", default).ConfigureAwait(false);
         if (doc is null) return null;
         var root = doc.RootElement;
         var bytes = new Dictionary<string, Dictionary<ChartType, long>>();
@@ -94,9 +91,9 @@ public sealed class ServerApi
         return (new FileSizeManifest(bytes), vector);
     }
 
-    public async Task<VersionInfo?> GetVersionAsync(CancellationToken ct = default)
+    public async Task<VersionInfo?> GetVersionAsync()
     {
-        using var doc = await GetJsonAsync("v1/version", ct).ConfigureAwait(false);
+        using var doc = await GetJsonAsync("v1/version", default).ConfigureAwait(false);
         if (doc is null || CustomerSession.Str(doc.RootElement, "latest") is not { } latest) return null;
         return new VersionInfo(latest, CustomerSession.Str(doc.RootElement, "minimum") ?? latest, CustomerSession.Str(doc.RootElement, "url"));
     }
@@ -136,6 +133,7 @@ public sealed class CyclePoller
     private readonly Func<string> _activationCode;
     private readonly Action<CycleStatus?> _onStatus;
     private readonly TimeSpan _interval;
+    private readonly object _lock = new();
     private Timer? _timer;
 
     public CyclePoller(ServerApi api, Func<string> activationCode, Action<CycleStatus?> onStatus, TimeSpan interval)
@@ -146,12 +144,12 @@ public sealed class CyclePoller
     /// <summary>Starts polling; a second Start keeps the running timer.</summary>
     public void Start()
     {
-        lock (this) _timer ??= new Timer(_ => _ = PollNowAsync(), null, _interval, _interval);
+        lock (_lock) _timer ??= new Timer(_ => _ = PollNowAsync(), null, _interval, _interval);
     }
 
     public void Stop()
     {
-        lock (this) { _timer?.Dispose(); _timer = null; }
+        lock (_lock) { _timer?.Dispose(); _timer = null; }
     }
 
     /// <summary>Polls at once; an unreachable server hands on null.</summary>

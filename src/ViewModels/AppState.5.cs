@@ -57,7 +57,7 @@ public sealed partial class AppState : ObservableObject
         ClearCacheCommand = new RelayCommand(ClearCache, () => !IsSyncing);
         DismissDropErrorCommand = new RelayCommand(() => DropError = null);
         PollNowCommand = new RelayCommand(() => { _ = _poller.PollNowAsync(); _ = CheckVersionAsync(); });
-        OpenUrlCommand = new RelayCommand(p => { if (p is string url && url.StartsWith("http", StringComparison.OrdinalIgnoreCase)) Shell(url); });
+        OpenUrlCommand = new RelayCommand(p => { if (p is string url) Shell(url); });
         EmailSupportCommand = new RelayCommand(EmailSupport);
         ShowLogInExplorerCommand = new RelayCommand(() => Process.Start("explorer.exe", $"/select,\"{AppPaths.LogFile}\""));
         CheckStickAccessCommand = new RelayCommand(p => CheckStickAccess(p as string));

@@ -30,7 +30,6 @@ public sealed partial class AppState : ObservableObject
     private string? _currentDownloadPath;
     private readonly EtaEstimator _downloadEta = new();
     private readonly RollingSpeed _downloadSpeed = new(5d, 0.2);
-    private double? _downloadSecondsLeft;
     private bool _isStartingSync, _fleetSyncInFlight, _autoRetriedThisSession;
     private Task? _syncTask;
     private int _syncGeneration;
@@ -74,7 +73,7 @@ public sealed partial class AppState : ObservableObject
                 _transferredBytes += delta;
                 _downloadedBytesTotal += delta;
                 _downloadSpeed.SampleChunk(delta);
-                _downloadSecondsLeft = _downloadEta.Update(_totalBytes - _downloadedBytesTotal, _downloadSpeed.CurrentSpeed());
+                _downloadEta.Update(_totalBytes - _downloadedBytesTotal, _downloadSpeed.CurrentSpeed());
                 break;
             case EngineUpdate.DownloadComplete c:
                 _completedFiles++;

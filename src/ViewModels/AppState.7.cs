@@ -57,7 +57,7 @@ public sealed partial class AppState : ObservableObject
         tile.IsVerifyingCache = IsVerifyingCacheOnly;
         tile.VerifyCacheCountText = $"{_completedFiles + _skippedPaths.Count} of {_totalFiles} files";
         tile.SpeedText = FileNameFormatter.FormatMegabits(_downloadSpeed.CurrentSpeed());
-        tile.TimeRemainingText = FileNameFormatter.FormatMinutesRemaining(_downloadSecondsLeft);
+        tile.TimeRemainingText = FileNameFormatter.FormatMinutesRemaining(_downloadEta.Seconds);
         tile.LowSpaceWarning = _currentDiskMode == DiskMode.Window
             ? "Low disk space: charts stream to the USB sticks and only part of the cycle stays on this computer." : "";
     }

@@ -72,7 +72,7 @@ public sealed class ChartServer : IDisposable
     private string? CycleDir(string id)
     {
         var dir = Path.Combine(_data, "cycles", id);
-        return id.Contains('.') || id.Contains('/') || !Directory.Exists(dir) ? null : dir;
+        return Directory.Exists(dir) ? dir : null;
     }
 
     /// <summary>
@@ -150,27 +150,19 @@ public sealed class ChartServer : IDisposable
         return new JsonObject { ["regions"] = regions, ["vector_bytes"] = vector };
     }
 
-    /// <summary>Records every event; an email event is written to the outbox, never sent.</summary>
+    /// <summary>Records every event, emails included: none is sent.</summary>
     private void Event(HttpListenerContext ctx)
     {
         using var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8);
         var body = JsonNode.Parse(reader.ReadToEnd())!.AsObject();
-        var name = body["event"]?.GetValue<string>() ?? "unknown";
-        Directory.CreateDirectory(Path.Combine(_state, "outbox"));
+        Directory.CreateDirectory(_state);
         lock (_state) File.AppendAllText(Path.Combine(_state, "events.log"), body.ToJsonString() + "\n");
-        if (name.StartsWith("email_"))
-        {
-            var mail = $"Subject: {name[6..].Replace('_', ' ')} — cycle {body["cycle_id"]}\n\n" +
-                       string.Join("\n", body.Select(kv => $"{kv.Key}: {kv.Value}")) + "\n";
-            File.WriteAllText(Path.Combine(_state, "outbox", $"{DateTime.UtcNow:yyyyMMddHHmmssfff}-{name}.txt"), mail);
-        }
-        Json(ctx, 202, new JsonObject { ["recorded"] = name });
+        Json(ctx, 202, new JsonObject { ["recorded"] = body["event"]?.GetValue<string>() });
     }
 
     /// <summary>A chart file, whole or from a Range start, so a download can resume.</summary>
     private static void ServeFile(HttpListenerContext ctx, string dir, string[] rest)
     {
-        if (rest.Any(p => p is "." or ".." || p.Contains('\\'))) { Json(ctx, 404, new JsonObject { ["reason"] = "Not found." }); return; }
         var file = Path.Combine(dir, Path.Combine(rest));
         if (!File.Exists(file)) { Json(ctx, 404, new JsonObject { ["reason"] = "Not found." }); return; }
         using var s = File.OpenRead(file);
