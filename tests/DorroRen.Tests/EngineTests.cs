@@ -26,8 +26,9 @@ public class EngineTests : IDisposable
     private USBStick Stick() => UsbDetector.Describe(_stickRoot, "STICK1", "EFIS", "FAT32", 1L << 30, 1L << 29);
 
     /// <summary>A session as the server would hand it, built here: activation itself stays refused.</summary>
-    private async Task<List<ChartFile>> FilesAsync(string cycle = "2612")
+    private async Task<List<ChartFile>> FilesAsync()
     {
+        const string cycle = "2612";
         var session = new CustomerSession
         {
             CycleId = cycle, Sku = "us-vfr-ifr",
@@ -48,7 +49,7 @@ public class EngineTests : IDisposable
     }
 
     private Task RunAsync(List<ChartFile> files, List<USBStick> sticks, DiskPlan? plan = null) =>
-        _engine.SyncAsync(files, files[0].Url.Contains("/2701/") ? "2701" : "2612", sticks, "", 0, u => { lock (_updates) _updates.Add(u); },
+        _engine.SyncAsync(files, "2612", sticks, "", 0, u => { lock (_updates) _updates.Add(u); },
             plan ?? DiskPlan.Normal, null, null);
 
     [Fact]

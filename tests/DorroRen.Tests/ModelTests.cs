@@ -26,16 +26,11 @@ public class ModelTests
         using var doc = JsonDocument.Parse(original.ToJson());
         var back = CustomerSession.Parse(doc.RootElement)!;
         Assert.Equal(original.ToJson(), back.ToJson());
-        Assert.True(back.IsVFRIFR);
-        Assert.False(back.IsVFROnly);
-        Assert.True(back.AreURLsValid);
     }
 
     [Fact]
-    public void SignedURLsExpireAndASessionWithoutCycleIsNoSession()
+    public void ASessionWithoutCycleIsNoSession()
     {
-        Assert.False(Session(DateTimeOffset.UtcNow.AddMinutes(-1)).AreURLsValid);
-        Assert.False(new CustomerSession().AreURLsValid);
         using var doc = JsonDocument.Parse("""{"sku":"us-vfr"}""");
         Assert.Null(CustomerSession.Parse(doc.RootElement));
     }

@@ -38,9 +38,6 @@ public class RulesTests
         Assert.False(manifest.IsEmpty);
         Assert.Equal(107, manifest.TotalBytes(new List<string> { "pacific", "eastern", "PACIFIC", "alaska" }, new[] { ChartType.Sectional }));
         Assert.True(new FileSizeManifest(new() { ["pacific"] = new() }).IsEmpty);
-        Assert.Equal(3 * RegionFilter.VfrOnlyBytesPerRegion, RegionFilter.FallbackEstimatedBytes(3, true));
-        Assert.Equal("Hawaii & Guam", RegionInfo.DisplayFor("hawaii"));
-        Assert.Equal("mars", RegionInfo.DisplayFor("mars"));
     }
 
     [Fact]

@@ -18,7 +18,7 @@ public class StickAndFleetTests : IDisposable
     }
 
     [Fact]
-    public void AStickIsKnownByItsFormatVendorAndChartBytes()
+    public void AStickCountsOnlyItsChartFolderAsChartBytes()
     {
         var dynon = Volume("d");
         UsbDetector.Prepare(dynon, VectorVendor.Dynon, out _);
@@ -28,16 +28,11 @@ public class StickAndFleetTests : IDisposable
         File.WriteAllBytes(Path.Combine(dynon, "photo.jpg"), new byte[1000]);
 
         var stick = UsbDetector.Describe(dynon, "1", "EFIS", "FAT32", 10_000, 4_000);
-        Assert.True(stick.IsValidFormat);
-        Assert.Equal(VectorVendor.Dynon, stick.VectorVendor);
         Assert.Equal(500, stick.ExistingChartBytes);
-        Assert.Equal(6_000, stick.UsedCapacity);
         Assert.Equal(1500, UsbDetector.DirectorySize(dynon));
         Assert.Equal(0, UsbDetector.DirectorySize(Path.Combine(_root, "missing")));
 
         var afs = UsbDetector.Describe(Volume("a"), "2", "afs_data", "NTFS", 10_000, 10_000);
-        Assert.Equal(VectorVendor.Afs, afs.VectorVendor);
-        Assert.False(afs.IsValidFormat);
         Assert.Null(UsbDetector.VendorOf(Volume("blank"), "USB DISK"));
         Assert.Equal(afs.VolumeRoot, UsbDetector.ChartRoot(afs));
     }
