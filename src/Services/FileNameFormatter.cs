@@ -65,7 +65,7 @@ public static class FileNameFormatter
     {
         // Rounding to whole minutes: 30 390 s gives 507 min, which reads "8 hr 27 min". 89 s
         // rounds to "1 min".
-        int m = (int)Math.Round(seconds / 60.0);
+        int m = (int)Math.Round(seconds / 60.0, MidpointRounding.AwayFromZero);
         int h = m / 60, r = m % 60;
         return h > 0 ? $"{h} hr {r} min" : $"{r} min";
     }

@@ -70,7 +70,7 @@ public class RulesTests
         Assert.Equal("Auth Key", FileNameFormatter.DisplayName(key));
         Assert.Equal("Sectional · Pacific", FileNameFormatter.DisplayName(chart));
         Assert.Equal("1.6 GB", FileNameFormatter.FormatBytes(1_600_000_000));
-        Assert.Equal("8 hr 27 min", FileNameFormatter.FormatMinutesRemaining(30_400));
+        Assert.Equal("8 hr 27 min", FileNameFormatter.FormatMinutesRemaining(30_390));
         Assert.Equal("less than a minute", FileNameFormatter.FormatMinutesRemaining(59.9));
         Assert.Equal("—", FileNameFormatter.FormatMegabits(0));
         Assert.Equal(41, FileNameFormatter.MiddleTruncate(new string('x', 60)).Length);
