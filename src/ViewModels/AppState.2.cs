@@ -36,7 +36,7 @@ public sealed partial class AppState : ObservableObject
 
     // MARK: Auto-download
 
-    private void TriggerAutoDownloadIfNeeded()
+    private void TriggerAutoDownloadIfNeeded(bool isAutoRetry = false)
     {
         // Scheduled mode only.
         if (AutomationMode != AutomationMode.Automatic || IsSyncing) return;
@@ -54,9 +54,9 @@ public sealed partial class AppState : ObservableObject
         // Pass null, meaning the default stick set, only when a stick can take a write now.
         // Otherwise an empty list makes the run download only.
         if (AutoWriteTargetCycleId != null && _usb.Sticks.Any(s => s.IsValidFormat && StickHasSpace(s)))
-            StartSyncAsync(CycleSelection.Served, null);
+            StartSyncAsync(CycleSelection.Served, null, isAutoRetry);
         else
-            StartSyncAsync(CycleSelection.Served, new List<USBStick>());
+            StartSyncAsync(CycleSelection.Served, new List<USBStick>(), isAutoRetry);
     }
 
     /// <summary>

@@ -44,7 +44,7 @@ public sealed partial class AppState : ObservableObject
             {
                 Ui(() => { _session = cached; RaiseAccount(); RefreshTiles(); });
                 _poller.Start();
-                Ui(TriggerAutoDownloadIfNeeded);
+                Ui(() => TriggerAutoDownloadIfNeeded());
                 return;
             }
             // Without an activation code nothing can be fetched, so startup ends with no session

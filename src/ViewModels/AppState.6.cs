@@ -138,6 +138,12 @@ public sealed partial class AppState : ObservableObject
                 AppLogger.Shared.Ok($"Cycle {c.Summary.CycleId}: {c.Summary.FilesDownloaded} downloaded, {c.Summary.SkippedFiles} already in the cache, {c.Summary.FailedFiles.Count} failed, in {FileNameFormatter.FormatDuration(c.Summary.Duration)}.");
                 _usb.RefreshedExistingChartBytes(c.Summary.UsbResults.Select(r => r.StickId));
                 StartQueuedSticks();
+                // Automatic mode retries a run with failed files once.
+                if (c.Summary.FailedFiles.Count > 0 && AutomationMode == AutomationMode.Automatic && !_autoRetriedThisSession)
+                {
+                    _autoRetriedThisSession = true;
+                    TriggerAutoDownloadIfNeeded(isAutoRetry: true);
+                }
                 EvaluateNotifications();
                 break;
             case EngineUpdate.Error e:
