@@ -39,7 +39,7 @@ public sealed partial class AppState : ObservableObject
 
     private List<ChartFile>? _derivedCacheSourceFiles;
     private readonly Dictionary<string, List<StorageSegment>> _segmentsCache = new();
-    private readonly Dictionary<VectorVendor?, long> _footprintCache = new();
+    private readonly Dictionary<(VectorVendor?, long), long> _footprintCache = new();
     private List<ChartFile> _filteredFiles = new();
     private object? _filteredKey;
 

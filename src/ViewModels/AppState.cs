@@ -639,18 +639,18 @@ public sealed partial class AppState : ObservableObject
 
     /// <summary>
     /// A stick's exact on-disk need: every filtered file rounded up to the
-    /// stick volume's own allocation-unit size. Memoized per vector vendor.
+    /// stick volume's own allocation-unit size. Memoized per vector vendor and cluster size.
     /// </summary>
     private long ExactStickFootprint(USBStick stick)
     {
         InvalidateDerivedCachesIfStale();
-        // The cache is keyed by vector vendor only, because within one filtered file list that
-        // vendor is the only per-stick input to the total. It has already been cleared above if
-        // the file list changed.
-        if (_footprintCache.TryGetValue(stick.VectorVendor, out var cached)) return cached;
         // The cluster size is clamped to at least 1 byte, so a zero or failed lookup can't divide
         // by zero. With a 1-byte cluster the rounding step leaves sizes unchanged.
         var clusterBytes = Math.Max(UsbDetector.AllocationClusterBytes(stick.VolumeRoot), 1L);
+        // The cache is keyed by vector vendor and cluster size, because within one filtered file
+        // list those are the only per-stick inputs to the total. It has already been cleared above
+        // if the file list changed.
+        if (_footprintCache.TryGetValue((stick.VectorVendor, clusterBytes), out var cached)) return cached;
         long total = 0;
         foreach (var f in AllFilteredFiles())
         {
@@ -664,7 +664,7 @@ public sealed partial class AppState : ObservableObject
             // stick. Summing the raw sizes would understate what the stick needs.
             total += (size + clusterBytes - 1) / clusterBytes * clusterBytes;
         }
-        _footprintCache[stick.VectorVendor] = total;
+        _footprintCache[(stick.VectorVendor, clusterBytes)] = total;
         return total;
     }
 
