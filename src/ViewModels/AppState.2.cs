@@ -451,22 +451,23 @@ public sealed partial class AppState : ObservableObject
         // it falls back to the estimate alone. Example: sizes summing to 900 MB against a 1 GB
         // estimate give a 1 GB total, and 1.2 GB of sizes gives 1.2 GB.
         long progressTotal = actualTotal > 0 ? Math.Max(actualTotal, estimate) : estimate;
+        // The counters are reset on the UI thread before the engine call is made, so they always
+        // start from zero for this pass's own file count and byte total, and the engine's first
+        // updates are queued after the reset.
+        Ui(() =>
+        {
+            SyncPhase = DownloadPhase.Downloading;
+            _transferredBytes = 0; _downloadedBytesTotal = 0; _downloadBytesByPath.Clear(); _lastSeen.Clear();
+            _completedFiles = 0; _totalFiles = downloadFileCount; _skippedPaths.Clear(); _failedFiles.Clear();
+            _totalBytes = progressTotal; _totalBytesIsEstimated = actualTotal < estimate; _downloadEta.Reset(); _downloadSpeed.Clear();
+            foreach (var s in sticks) { _failedStickIds.Remove(s.Id); _stickFailures.Remove(s.Id); }
+        });
         var work = _engine.SyncAsync(
             files, run.CycleId, sticks, run.ActivationCode, estimate,
             update => Ui(() => { if (generation == _syncGeneration) HandleEngineUpdate(update); }),
             plan,
             fleetKeyPaths,
             fleetChartPaths);
-        // The counters are reset on the UI thread after the engine call has been made, so they
-        // always start from zero for this pass's own file count and byte total.
-        Ui(() =>
-        {
-            SyncPhase = DownloadPhase.Downloading;
-            _transferredBytes = 0; _downloadedBytesTotal = 0; _downloadBytesByPath.Clear(); _lastSeen.Clear();
-            _completedFiles = 0; _totalFiles = downloadFileCount; _skippedPaths.Clear(); _failedFiles.Clear();
-            _totalBytes = progressTotal; _totalBytesIsEstimated = progressTotal > 0; _downloadEta.Reset(); _downloadSpeed.Clear();
-            foreach (var s in sticks) { _failedStickIds.Remove(s.Id); _stickFailures.Remove(s.Id); }
-        });
         // Seed a per-stick baseline of the non-chart data already on each stick, so per-stick write
         // progress builds on it rather than starting from zero.
         if (sticks.Count > 0)
