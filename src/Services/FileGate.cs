@@ -71,11 +71,10 @@ public sealed class FileGate
             }
 
             using var reg = ct.Register(static () => { });
-            // The delay never ends on its own; it only completes by cancellation, so WhenAny
-            // returns either on a wake or on cancellation.
-            var done = await Task.WhenAny(wait, Task.Delay(Timeout.Infinite, ct)).ConfigureAwait(false);
+            // WaitAsync returns on a wake and throws when cancellation fires; it releases its
+            // registration on the token either way, so repeated wakes leave nothing behind.
+            await wait.WaitAsync(ct).ConfigureAwait(false);
             // A wake loops back to re-check the log, since the wake may be for an earlier index.
-            if (done != wait) ct.ThrowIfCancellationRequested();
         }
     }
 }

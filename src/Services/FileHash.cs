@@ -14,7 +14,7 @@ public static class FileHash
     private const int ChunkSize = 1024 * 1024;
 
     /// <summary>SHA-256 over the full file, read in fixed-size chunks (only the bytes
-    /// actually read are hashed). Returns null when the file cannot be opened/read.</summary>
+    /// actually read are hashed). Returns null when the file cannot be opened/read; throws when cancellation fires.</summary>
     public static async Task<string?> ComputeAsync(string path, CancellationToken ct = default)
     {
         try
@@ -31,10 +31,9 @@ public static class FileHash
             // Lowercase hex, 64 characters for SHA-256.
             return Convert.ToHexString(sha.GetHashAndReset()).ToLowerInvariant();
         }
-        catch
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            // Every failure, cancellation included, becomes null, so callers cannot tell a missing
-            // file from a cancelled hash.
+            // Every failure but cancellation becomes null; cancellation is thrown to the caller.
             return null;
         }
     }

@@ -105,7 +105,7 @@ public sealed class ValidatedCache
         // force skips the freshness check and always re-hashes.
         if (!force && IsProven(relPath, filePath, manifestSha)) return true;
 
-        // ComputeAsync answers null for a file it can't read, cancellation included: not proven.
+        // ComputeAsync answers null for a file it can't read: not proven. Cancellation is thrown.
         var sha = await FileHash.ComputeAsync(filePath, ct).ConfigureAwait(false);
         if (sha is null) return false;
 
