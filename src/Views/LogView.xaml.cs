@@ -14,9 +14,9 @@ public partial class LogView : UserControl
     public LogView()
     {
         InitializeComponent();
-        // Unsubscribing on Unloaded stops the shared logger from keeping this view alive after it
-        // leaves the window.
-        AppLogger.Shared.EntryAdded += OnEntryAdded;
+        // Subscribing on Loaded and unsubscribing on Unloaded stops the shared logger from keeping
+        // this view alive after it leaves the window, and resumes auto-scroll when it comes back.
+        Loaded += (_, _) => AppLogger.Shared.EntryAdded += OnEntryAdded;
         Unloaded += (_, _) => AppLogger.Shared.EntryAdded -= OnEntryAdded;
     }
 

@@ -17,10 +17,6 @@ public partial class SettingsView : UserControl
     {
         this.InitializeComponent();
 
-        // Other screens can ask for the regions or products section; bring it
-        // into view so the user doesn't have to hunt for it.
-        App.State.ScrollSettingsToRegionsRequested += OnScrollToRegions;
-        App.State.ScrollSettingsToProductsRequested += OnScrollToProducts;
         // BeginInvoke queues the redraw on the UI thread, so it runs there whichever thread raised
         // the change, and only after the current dispatcher work finishes.
         App.State.Fleet.PropertyChanged += (_, _) =>
@@ -33,6 +29,11 @@ public partial class SettingsView : UserControl
 
         this.Loaded += (_, _) =>
         {
+            // Other screens can ask for the regions or products section; bring it
+            // into view so the user doesn't have to hunt for it. Subscribed on every load, since
+            // Unloaded drops these.
+            App.State.ScrollSettingsToRegionsRequested += OnScrollToRegions;
+            App.State.ScrollSettingsToProductsRequested += OnScrollToProducts;
             RenderAircraftCountCombo();
             RenderFleetTable();
         };
